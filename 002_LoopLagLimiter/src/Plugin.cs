@@ -158,6 +158,9 @@ namespace LoopLagLimiter
                 Application.logMessageReceived += OnUnityLog;
             }
 
+            // The game's own value has to be captured before the first change (a scene load can
+            // come before Start), or a later -1 setting could not restore it.
+            defaultMaxDeltaTime = Time.maximumDeltaTime;
             // Each scene load resets per-scene state in every component and reapplies the catch-up
             // cap without logging.
             SceneManager.sceneLoaded += delegate(Scene s, LoadSceneMode m)
@@ -191,9 +194,6 @@ namespace LoopLagLimiter
         private void Start()
         {
             Trace("Start: begin");
-            // The game's own value has to be captured before the first change, or a later -1
-            // setting could not restore it.
-            defaultMaxDeltaTime = Time.maximumDeltaTime;
             ApplyCatchUpCap(true);
             Trace("Start: end (maximumDeltaTime=" + Time.maximumDeltaTime + ")");
         }
@@ -218,7 +218,7 @@ namespace LoopLagLimiter
         private void ApplyCatchUpCap(bool log)
         {
             float wanted = MaxCatchUpSeconds.Value;
-            // A negative setting restores the default read in Start; before Start that default is
+            // A negative setting restores the default read in Awake; before Awake that default is
             // still -1, so the target is not above zero and nothing changes. Otherwise the value
             // never goes below one physics tick: 0 with a fixed step of 1/60 s becomes 0.0167 s,
             // and 0.1 allows about 6 ticks per frame.
