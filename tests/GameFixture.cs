@@ -94,9 +94,10 @@ namespace LoopLagLimiter.Tests
         /// Heavy load as the plugin detects it: a fresh stage, the 10 s start grace, one frame of a
         /// real second (the frame-time average takes it whole), then 2 s more below the threshold.
         /// </summary>
-        protected static void EnterHeavyLoad()
+        protected static void EnterHeavyLoad(Action onStage = null)
         {
             Host.LoadStage("heavy");
+            onStage?.Invoke();
             Host.Frames(10.1f);
             Thread.Sleep(1100);
             FrameLoop.Run(Host.Tick);
