@@ -205,6 +205,32 @@ namespace LoopLagLimiter.Tests
             }
         }
 
+        [Fact]
+        public void QueuedGasolineExplosionsRunAtMostThePerTickNumber()
+        {
+            using (Set(Plugin.MaxOnKillChainDepth, 1))
+            using (Set(Plugin.MaxDeferredProcsPerTick, 10))
+            {
+                // One kill in the middle blows up a ring of 12; each of their (queued) explosions
+                // reaches only the one outer enemy behind it.
+                Host.LoadStage("chain");
+                var center = Line(1)[0];
+                var outer = new CharacterBody[12];
+                for (int i = 0; i < 12; i++)
+                {
+                    var at = new Vector3((float)System.Math.Cos(i * System.Math.PI / 6), 0, (float)System.Math.Sin(i * System.Math.PI / 6));
+                    Body("Ring", TeamIndex.Monster, 1f, at * 10f);
+                    outer[i] = Body("Outer", TeamIndex.Monster, 1f, at * 20f);
+                }
+                Kill(center);
+                Assert.True(outer.All(b => b));
+                Host.Frames(Host.Tick);
+                Assert.Equal(10, outer.Count(b => !b));
+                Host.Frames(Host.Tick);
+                Assert.True(outer.All(b => !b));
+            }
+        }
+
         private static CharacterBody player;
 
         private static CharacterBody[] Line(int n)
