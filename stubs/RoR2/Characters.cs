@@ -142,8 +142,6 @@ namespace RoR2
     public class BulletAttack
     {
         public GameObject owner;
-        public Vector3 origin;
-        public float damage;
 
         public void Fire() { }
     }

@@ -80,9 +80,8 @@ namespace RoR2
     public class CombatDirector : MonoBehaviour
     {
         public float monsterCredit;
-        public float creditPerSecond = 1f;
 
-        private void FixedUpdate() { monsterCredit += creditPerSecond * Time.fixedDeltaTime; }
+        private void FixedUpdate() { monsterCredit += Time.fixedDeltaTime; }
 
         public bool AttemptSpawnOnTarget(Transform spawnTarget)
         {
