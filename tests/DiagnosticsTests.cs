@@ -59,6 +59,8 @@ namespace LoopLagLimiter.Tests
         {
             Host.LoadStage("reports");
             Host.Frames(3.1f);
+            Host.LoadStage("reports");
+            Assert.DoesNotContain(Stall(300), l => l.Contains("STALL: one frame took"));
             Assert.Contains(Stall(300), l => l.Contains("STALL: one frame took"));
             Assert.DoesNotContain(Stall(300), l => l.Contains("STALL: one frame took"));
             using (Set(Plugin.ReportCooldownSeconds, 0.25f))

@@ -67,7 +67,7 @@ namespace LoopLagLimiter
 
         public static void Disable()
         {
-            if (harmony != null) harmony.UnpatchAll(harmony.Id);
+            harmony.UnpatchAll(harmony.Id);
             keyOf.Clear();
             Enabled = false;
             Plugin.Log.LogInfo("Deep profile OFF: its patches were removed.");
