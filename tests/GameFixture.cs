@@ -7,6 +7,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using LoopLagLimiter;
 using RoR2;
+using RoR2.Projectile;
 using UnityEngine;
 using Xunit;
 
@@ -79,6 +80,14 @@ namespace LoopLagLimiter.Tests
             go.SetActive(false);
             foreach (var t in components) go.AddComponent(t);
             return go;
+        }
+
+        /// <summary>Fires the prefab as the game does; returns how many projectiles it made.</summary>
+        protected static int Fire(GameObject prefab, int times)
+        {
+            int before = UnityEngine.Object.FindObjectsOfType(typeof(ProjectileController)).Length;
+            for (int i = 0; i < times; i++) ProjectileManager.instance.FireProjectile(new FireProjectileInfo { projectilePrefab = prefab });
+            return UnityEngine.Object.FindObjectsOfType(typeof(ProjectileController)).Length - before;
         }
 
         protected static CharacterBody Body(string name, TeamIndex team, float health, Vector3 position)

@@ -14,11 +14,6 @@ namespace LoopLagLimiter.Tests
 
         private static IList Orbs() { return (IList)Probes.Member(OrbManager.instance, "travelingOrbs"); }
 
-        private static void Fire(GameObject prefab, int times)
-        {
-            for (int i = 0; i < times; i++) ProjectileManager.instance.FireProjectile(new FireProjectileInfo { projectilePrefab = prefab });
-        }
-
         private static int Alive(string name)
         {
             return Object.FindObjectsOfType(typeof(ProjectileController)).Count(c => ((Component)c).gameObject.name == name + "(Clone)");

@@ -103,13 +103,6 @@ namespace LoopLagLimiter.Tests
             }
         }
 
-        private static int Fire(GameObject prefab, int times)
-        {
-            int before = Object.FindObjectsOfType(typeof(ProjectileController)).Length;
-            for (int i = 0; i < times; i++) ProjectileManager.instance.FireProjectile(new FireProjectileInfo { projectilePrefab = prefab });
-            return Object.FindObjectsOfType(typeof(ProjectileController)).Length - before;
-        }
-
         [Fact]
         public void ItemDropsPastTheCapWaitAreReleasedAsItemsGoOrAtTheRateAfterwardAndDropWithTheStage()
         {

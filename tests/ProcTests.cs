@@ -40,8 +40,7 @@ namespace LoopLagLimiter.Tests
                 Assert.Equal(2, AddOrbs(() => new LightningOrb { duration = 100f, lightningType = LightningOrb.LightningType.Tesla }, 4));
                 Assert.Equal(3, AddOrbs(() => new LightningOrb { duration = 100f, lightningType = LightningOrb.LightningType.Ukulele }, 3));
                 var bomb = Prefab("StickyBomb", typeof(ProjectileController));
-                for (int i = 0; i < 3; i++) ProjectileManager.instance.FireProjectile(new FireProjectileInfo { projectilePrefab = bomb });
-                Assert.Single(Object.FindObjectsOfType(typeof(ProjectileController)));
+                Assert.Equal(1, Fire(bomb, 3));
             }
         }
 
