@@ -37,6 +37,7 @@ namespace LoopLagLimiter.Tests
             Host.Frames(3.1f);
             var player = Body("Player", TeamIndex.Player, 100f, Vector3.zero);
             var lemurian = Body("Lemurian", TeamIndex.Monster, 1000f, Vector3.zero);
+            Spawn<CharacterBody>("Drone");
             var fireball = Spawn<ProjectileController>("FireMeatBall");
             lemurian.healthComponent.TakeDamage(new DamageInfo { attacker = player.gameObject, inflictor = fireball.gameObject, damage = 1f });
             Spawn<PurchaseInteraction>("Chest").Networkcost = -1;
@@ -49,7 +50,7 @@ namespace LoopLagLimiter.Tests
             Assert.Contains(log, l => l.EndsWith("-- Unity errors/exceptions logged: 1"));
             Assert.Contains(log, l => l.Contains("1x  Stand-in error"));
             Assert.Contains(log, l => l.EndsWith("Price overflow fixed (cost set)"));
-            Assert.Contains(log, l => l.Contains("Character bodies: 2  (by team: Player 1, Monster 1)"));
+            Assert.Contains(log, l => l.Contains("Character bodies: 3  (by team: Player 1, Monster 1, ? 1)"));
             string saved = log.Single(l => l.Contains("Report saved: ")).Split("Report saved: ")[1];
             Assert.Contains("STALL: one frame took", File.ReadAllText(saved));
         }
@@ -73,6 +74,13 @@ namespace LoopLagLimiter.Tests
                 Assert.DoesNotContain(log, l => l.Contains("Report saved: "));
             }
             Assert.Contains(Press(KeyCode.F9), l => l.Contains("Report saved: "));
+
+            // A manual report in a stalled frame and the stall report both keep their file.
+            using (Set(Plugin.ReportCooldownSeconds, 0f))
+            {
+                Input.Press(KeyCode.F9);
+                Assert.Equal(2, Stall(300).Where(l => l.Contains("Report saved: ")).Distinct().Count());
+            }
         }
 
         [Fact]

@@ -416,7 +416,9 @@ namespace LoopLagLimiter
         internal static bool OrbAllowed(Type t)
         {
             var limit = Plugin.MaxAliveOrbsPerType.Value;
-            if (limit <= 0 || t == null) return true;
+            // Without the manager's lists (limit hooks not installed) nothing recounts, so the
+            // count would only grow; no cap applies then.
+            if (limit <= 0 || t == null || orbLists == null) return true;
             int c;
             orbCounts.TryGetValue(t, out c);
             if (c >= limit) { Count("Orb not created, cap reached (" + t.Name + ")"); return false; }

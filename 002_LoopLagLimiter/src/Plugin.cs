@@ -582,10 +582,11 @@ namespace LoopLagLimiter
                 if (reportsWritten < MaxReportFiles.Value)
                 {
                     Directory.CreateDirectory(reportDir);
-                    // Including the frame number keeps two reports from the same second from
+                    // Including the frame number and the session's report count keeps two reports
+                    // from the same second, or from one frame (F9 in a stalled frame), from
                     // overwriting each other.
-                    string file = Path.Combine(reportDir, string.Format("LoopLagLimiter_{0:yyyyMMdd_HHmmss}_f{1}.txt",
-                                                                       System.DateTime.Now, Time.frameCount));
+                    string file = Path.Combine(reportDir, string.Format("LoopLagLimiter_{0:yyyyMMdd_HHmmss}_f{1}_{2}.txt",
+                                                                       System.DateTime.Now, Time.frameCount, reportsWritten + 1));
                     File.WriteAllText(file, text);
                     reportsWritten++;
                     Log.LogWarning("Report saved: " + file);

@@ -120,7 +120,7 @@ namespace LoopLagLimiter {
             if (a.Length == 0) { sb.AppendLine(); return; }
             if (teams) {
                 // Team is read through two reflected members; a missing value shows as "?".
-                IEnumerable<string> byTeam = a.GroupBy(o => Convert.ToString(Probes.Member(Probes.Member(o, "teamComponent"), "teamIndex")) ?? "?")
+                IEnumerable<string> byTeam = a.GroupBy(o => Convert.ToString(Probes.Member(Probes.Member(o, "teamComponent"), "teamIndex") ?? "?"))
                     .Select(g => g.Key + " " + g.Count());
                 sb.Append("  (by team: " + string.Join(", ", byTeam.ToArray()) + ")");
             }
