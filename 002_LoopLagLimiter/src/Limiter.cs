@@ -324,7 +324,7 @@ namespace LoopLagLimiter
                 // A counter already at or above int.MaxValue is left as it is here; only one below
                 // it is raised to exactly int.MaxValue. Returning false skips the original
                 // GiveMoney, so the gain is never added.
-                if (before < int.MaxValue) setMoney(__instance, (uint)int.MaxValue);
+                if (before < int.MaxValue) setMoney(__instance, int.MaxValue);
                 Count("Money gain stopped at the maximum (overflow prevented)");
                 return false;
             }
@@ -395,7 +395,7 @@ namespace LoopLagLimiter
                     if (master == null) continue;
                     if (getMoney(master) > int.MaxValue)
                     {
-                        setMoney(master, (uint)int.MaxValue);
+                        setMoney(master, int.MaxValue);
                         Count("Money clamped to the maximum (backstop)");
                     }
                 }
@@ -464,7 +464,7 @@ namespace LoopLagLimiter
             if (orbLists == null || __instance == null) return;
             // Recounting runs on every fixed update while the cap is on; the dead-target sweep
             // below runs only on every fifth.
-            try { if ((Plugin.MaxAliveOrbsPerType.Value) > 0) RecountOrbs(__instance); }
+            try { if (Plugin.MaxAliveOrbsPerType.Value > 0) RecountOrbs(__instance); }
             catch (Exception e) { OnceError("Orb count", e); }
             if (!Plugin.DropDeadTargetOrbs.Value) return;
             if (++orbSweepTick % 5 != 0) return;

@@ -156,7 +156,7 @@ namespace LoopLagLimiter
                 {
                     PropertyInfo pi = tpType.GetProperty("instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                     Component tp = pi == null ? null : pi.GetValue(null, null) as Component;
-                    if (!ReferenceEquals(tp, null) && (bool)(UnityEngine.Object)tp)
+                    if (!ReferenceEquals(tp, null) && tp)
                     {
                         object c = Probes.Member(tp, "isCharged");
                         if (c is bool && (bool)c)
@@ -172,7 +172,7 @@ namespace LoopLagLimiter
                     foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(exitType))
                     {
                         Component c = o as Component;
-                        if (ReferenceEquals(c, null) || !(bool)(UnityEngine.Object)c) continue;
+                        if (ReferenceEquals(c, null) || !c) continue;
                         // Skips an exit controller sitting on the teleporter object, so an
                         // uncharged teleporter never counts as an exit target.
                         if (tpType != null && !ReferenceEquals(c.gameObject.GetComponent(tpType), null)) continue; // the teleporter is handled above
@@ -208,7 +208,7 @@ namespace LoopLagLimiter
             foreach (object o in list)
             {
                 Component c = o as Component;
-                if (ReferenceEquals(c, null) || !(bool)(UnityEngine.Object)c) continue;
+                if (ReferenceEquals(c, null) || !c) continue;
                 object ctrl = Probes.Member(c, "isPlayerControlled");
                 // Only bodies that report isPlayerControlled as a true bool count; a missing
                 // member skips the body.
@@ -378,7 +378,7 @@ namespace LoopLagLimiter
         {
             try
             {
-                if (!Limiter.IsServer() || ReferenceEquals(__instance, null) || !(bool)(UnityEngine.Object)__instance) return;
+                if (!Limiter.IsServer() || ReferenceEquals(__instance, null) || !__instance) return;
                 TryRemove(RootOf(__instance), false);
             }
             catch { }
@@ -398,7 +398,7 @@ namespace LoopLagLimiter
 
         private static bool TryRemove(GameObject root, bool sweep)
         {
-            if (ReferenceEquals(root, null) || !(bool)(UnityEngine.Object)root) return false;
+            if (ReferenceEquals(root, null) || !root) return false;
             // The set of removed objects lives for one frame only, so it cannot keep destroyed
             // objects alive across frames.
             if (killedFrame != UnityEngine.Time.frameCount) { killedFrame = UnityEngine.Time.frameCount; killedThisFrame.Clear(); }
@@ -458,7 +458,7 @@ namespace LoopLagLimiter
                     foreach (UnityEngine.Object o in objs)
                     {
                         Component c = o as Component;
-                        if (ReferenceEquals(c, null) || !(bool)(UnityEngine.Object)c) continue;
+                        if (ReferenceEquals(c, null) || !c) continue;
                         if (TryRemove(RootOf(c), true)) removed++;
                     }
                 }
@@ -498,7 +498,7 @@ namespace LoopLagLimiter
         {
             try
             {
-                if (ReferenceEquals(c, null) || !(bool)(UnityEngine.Object)c) return;
+                if (ReferenceEquals(c, null) || !c) return;
                 GameObject g = c.gameObject;
                 // One tracker per object, so a second Start hook on the same object cannot count
                 // it twice.

@@ -107,7 +107,7 @@ namespace LoopLagLimiter
             catch (Exception e)
             {
                 Plugin.Log.LogWarning("Proc limit could not hook " +
-                    ((MemberInfo)m.DeclaringType).Name + "." + m.Name + ": " + e.Message);
+                    m.DeclaringType.Name + "." + m.Name + ": " + e.Message);
             }
         }
 
