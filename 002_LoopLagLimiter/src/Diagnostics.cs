@@ -48,7 +48,7 @@ namespace LoopLagLimiter
         /// There are a fixed 24 probe slots, all created in the constructor, so indexing never hits
         /// null.
         /// </summary>
-        public readonly ProbeStat[] Probes = new ProbeStat[24];
+        public readonly ProbeStat[] Probes = new ProbeStat[LoopLagLimiter.Probes.MaxProbes];
         // Detail rows that do not fit the coarse probe table above.
         public readonly Dictionary<string, SrcStat> Deep = new Dictionary<string, SrcStat>();
 

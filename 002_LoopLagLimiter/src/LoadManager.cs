@@ -484,9 +484,8 @@ namespace LoopLagLimiter
                 if (o == null || Probes.Member(o, "playerCharacterMasterController") == null) continue;
                 players++;
                 uint m;
-                // 0x7FFFFFFF is int.MaxValue; one player below it, or unreadable money, cancels
-                // the check.
-                if (!Limiter.TryGetMoney(o, out m) || m < 0x7FFFFFFFu) return false;
+                // One player below int.MaxValue, or unreadable money, cancels the check.
+                if (!Limiter.TryGetMoney(o, out m) || m < int.MaxValue) return false;
             }
             // With no players found this returns false, so an empty list never removes gold.
             return players > 0;

@@ -20,7 +20,7 @@ namespace LoopLagLimiter {
     internal static class ReportBuilder {
         public static string Build(FrameStats s, string title, bool isWindow) {
             StringBuilder b = new StringBuilder();
-            b.AppendLine("==================== LoopLagLimiter diagnostics 1.2.0 ====================");
+            b.AppendLine("==================== LoopLagLimiter diagnostics " + Plugin.VERSION + " ====================");
             b.AppendLine(title);
             b.AppendLine(string.Format("Real time {0:yyyy-MM-dd HH:mm:ss}, frame #{1}, game time {2:0.0}s",
                 DateTime.Now, Time.frameCount, Time.time));

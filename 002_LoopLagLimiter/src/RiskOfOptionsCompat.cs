@@ -59,7 +59,7 @@ namespace LoopLagLimiter
                     // Setting types with no matching option widget return null and are left off
                     // the page without being counted.
                     if (opt == null) continue;
-                    addOption.Invoke(null, new object[] { opt, "com.Zenvinor.LoopLagLimiter", "LoopLagLimiter" });
+                    addOption.Invoke(null, new object[] { opt, Plugin.GUID, Plugin.NAME });
                     n++;
                 }
                 catch (Exception e) { Plugin.Log.LogDebug($"Risk of Options: skipped {o.Entry.Definition.Key}: {e.Message}"); }
@@ -75,13 +75,13 @@ namespace LoopLagLimiter
                     "Performance fixes for long, heavily looped runs: caps runaway Meat Hook pulls, dead orbs, "
                     + "post-teleporter waves and the physics catch-up spiral, plus optional proc limits and a "
                     + "lag diagnostics tool.",
-                    "com.Zenvinor.LoopLagLimiter", "LoopLagLimiter"
+                    Plugin.GUID, Plugin.NAME
                 });
                 Sprite icon = LoadIcon();
                 MethodInfo icon_m = modSettings.GetMethod(
                     "SetModIcon", new[] { typeof(Sprite), typeof(string), typeof(string) });
                 if (icon != null && icon_m != null)
-                    icon_m.Invoke(null, new object[] { icon, "com.Zenvinor.LoopLagLimiter", "LoopLagLimiter" });
+                    icon_m.Invoke(null, new object[] { icon, Plugin.GUID, Plugin.NAME });
             }
             catch (Exception e) { Plugin.Log.LogDebug($"Risk of Options icon/description skipped: {e.Message}"); }
             // The count includes only options whose AddOption call returned without an exception.
