@@ -41,9 +41,7 @@ namespace LoopLagLimiter
             {
                 // Every instance field of the manager that holds a list.
                 var lists = new List<FieldInfo>();
-                var br = BindingFlags.Public | BindingFlags.NonPublic
-                    | BindingFlags.Instance;
-                foreach (var f in orbManager.GetFields(br))
+                foreach (var f in orbManager.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                     if (typeof(IList).IsAssignableFrom(f.FieldType))
                         lists.Add(f);
                 orbLists = lists.ToArray();
@@ -127,7 +125,7 @@ namespace LoopLagLimiter
                     catch (Exception e) { Plugin.Log.LogWarning("Price guard: " + e.Message); }
                 }
             }
-            var costPost = new HarmonyMethod(typeof(Limiter).GetMethod(
+            var costPrefix = new HarmonyMethod(typeof(Limiter).GetMethod(
                 "CostSetterPrefix", BindingFlags.Static | BindingFlags.NonPublic));
             var pi = TypeFinder.Find("RoR2.PurchaseInteraction");
             if (pi != null)
@@ -139,7 +137,7 @@ namespace LoopLagLimiter
                     if (m == null) continue;
                     try
                     {
-                        h.Patch(m, prefix: costPost);
+                        h.Patch(m, prefix: costPrefix);
                         priceHooks++;
                     }
                     catch (Exception e) { Plugin.Log.LogWarning("Price guard: " + e.Message); }

@@ -24,7 +24,7 @@ namespace LoopLagLimiter
         }
         public static readonly List<Limit> Limits = new List<Limit>();
 
-        // Registers the settings page.
+        // Binds one per-second setting for each limited item.
         public static void Bind(ConfigFile cfg)
         {
             Add(cfg, "5. Proc limits", "Sentient Meat Hook", "hook orbs (BounceOrb)", "BounceOrb");

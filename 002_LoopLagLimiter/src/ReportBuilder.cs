@@ -153,7 +153,7 @@ namespace LoopLagLimiter {
                 sb.AppendLine("  Orbs in OrbManager." + f.Name + ": " + c.Count);
                 if (c.Count == 0) continue;
                 Dictionary<string, int> byType = new Dictionary<string, int>();
-                int dead0 = 0;
+                int dead = 0;
                 foreach (object o in c) {
                     // Null entries are counted under "null" so the per-type totals still add up to
                     // the list count.
@@ -162,10 +162,10 @@ namespace LoopLagLimiter {
                         UnityEngine.Object target = Probes.Member(o, "target") as UnityEngine.Object;
                         // A null reference or a destroyed Unity object both count as lost; the
                         // implicit bool handles the destroyed case.
-                        if (ReferenceEquals(target, null) || !target) dead0++;
+                        if (ReferenceEquals(target, null) || !target) dead++;
                     } catch { }
                 }
-                if (dead0 > 0) sb.AppendLine("      (" + dead0 + " of these have no target or a destroyed target)");
+                if (dead > 0) sb.AppendLine("      (" + dead + " of these have no target or a destroyed target)");
                 foreach (KeyValuePair<string, int> kv in byType.OrderByDescending(x => x.Value).Take(8))
                     sb.AppendLine(string.Format("      {0,6}  {1}", kv.Value, kv.Key));
             }

@@ -69,19 +69,19 @@ namespace LoopLagLimiter
             // options in place.
             try
             {
-                MethodInfo desc = modSettings.GetMethod(
+                MethodInfo setDescription = modSettings.GetMethod(
                     "SetModDescription", new[] { typeof(string), typeof(string), typeof(string) });
-                desc?.Invoke(null, new object[] {
+                setDescription?.Invoke(null, new object[] {
                     "Performance fixes for long, heavily looped runs: caps runaway Meat Hook pulls, dead orbs, "
                     + "post-teleporter waves and the physics catch-up spiral, plus optional proc limits and a "
                     + "lag diagnostics tool.",
                     Plugin.GUID, Plugin.NAME
                 });
                 Sprite icon = LoadIcon();
-                MethodInfo icon_m = modSettings.GetMethod(
+                MethodInfo setIcon = modSettings.GetMethod(
                     "SetModIcon", new[] { typeof(Sprite), typeof(string), typeof(string) });
-                if (icon != null && icon_m != null)
-                    icon_m.Invoke(null, new object[] { icon, Plugin.GUID, Plugin.NAME });
+                if (icon != null && setIcon != null)
+                    setIcon.Invoke(null, new object[] { icon, Plugin.GUID, Plugin.NAME });
             }
             catch (Exception e) { Plugin.Log.LogDebug($"Risk of Options icon/description skipped: {e.Message}"); }
             // The count includes only options whose AddOption call returned without an exception.
