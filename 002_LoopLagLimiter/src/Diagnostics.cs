@@ -1,10 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
 
 namespace LoopLagLimiter
 {
@@ -84,6 +79,6 @@ namespace LoopLagLimiter
     internal static class Ticks
     {
         /// <summary>Convert accumulated Stopwatch ticks to milliseconds.</summary>
-        public static double Ms(long t) => t * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+        public static double Ms(long t) => t * 1000.0 / Stopwatch.Frequency;
     }
 }

@@ -1,6 +1,8 @@
 namespace LoopLagLimiter
 {
     using System;
+    using System.Collections;
+    using System.Collections.Generic;
     using System.Diagnostics;
     using System.Reflection;
     using HarmonyLib;
@@ -9,7 +11,7 @@ namespace LoopLagLimiter
     internal static class LoadManager
     {
         public static float HeavyEndedAt = float.NegativeInfinity;
-        private static readonly System.Collections.Generic.Dictionary<string, bool> isRock = new System.Collections.Generic.Dictionary<string, bool>();
+        private static readonly Dictionary<string, bool> isRock = new Dictionary<string, bool>();
 
         private static float rockCredit;
         private static Type maulingRockType;
@@ -148,7 +150,7 @@ namespace LoopLagLimiter
             try
             {
                 float now = Time.realtimeSinceStartup;
-                System.Collections.Generic.List<Vector3> targets = new System.Collections.Generic.List<Vector3>();
+                List<Vector3> targets = new List<Vector3>();
                 bool charged = false;
 
                 Type tpType = TypeFinder.Find("RoR2.TeleporterInteraction");
@@ -196,11 +198,11 @@ namespace LoopLagLimiter
             catch (Exception e) { Plugin.Log.LogDebug("Queue warning: " + e.Message); }
         }
 
-        private static bool PlayerNear(System.Collections.Generic.List<Vector3> targets, float radius)
+        private static bool PlayerNear(List<Vector3> targets, float radius)
         {
             Type t = TypeFinder.Find("RoR2.CharacterBody");
             PropertyInfo pi = t == null ? null : t.GetProperty("readOnlyInstancesList", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-            System.Collections.IEnumerable list = pi == null ? null : pi.GetValue(null, null) as System.Collections.IEnumerable;
+            IEnumerable list = pi == null ? null : pi.GetValue(null, null) as IEnumerable;
             if (list == null) return false;
             // Squared distances are compared so no square root is needed; a negative radius still
             // squares to a positive range.
@@ -239,7 +241,7 @@ namespace LoopLagLimiter
                 }
             }
             object msg = Activator.CreateInstance(simpleMsgType);
-            FieldInfo bt = HarmonyLib.AccessTools.Field(simpleMsgType, "baseToken");
+            FieldInfo bt = AccessTools.Field(simpleMsgType, "baseToken");
             // Without the baseToken field nothing is sent and nothing is counted.
             if (bt == null) return;
             bt.SetValue(msg, text);
@@ -272,7 +274,7 @@ namespace LoopLagLimiter
         // heavy load starts.
         // ----------------------------------------------------------------------------------------
         // Types whose every instance is a ground pickup and nothing else; safe to enumerate and sweep.
-        private static readonly System.Collections.Generic.List<Type> sweepTypes = new System.Collections.Generic.List<Type>();
+        private static readonly List<Type> sweepTypes = new List<Type>();
 
         // Components that belong to players or to many non-pickups; an object holding one is never removed.
         private static readonly string[] neverTouch = new string[] { "GenericPickupController", "PickupDropletController", "PickupPickerController", "CharacterBody", "CharacterMaster", "HealthComponent" };
@@ -302,11 +304,11 @@ namespace LoopLagLimiter
             Type drop = TypeFinder.Find("RoR2.PickupDropletController");
             if (drop != null)
             {
-                HarmonyLib.HarmonyMethod pre = new HarmonyLib.HarmonyMethod(typeof(LoadManager).GetMethod("DropPrefix", BindingFlags.Static | BindingFlags.NonPublic));
+                HarmonyMethod pre = new HarmonyMethod(typeof(LoadManager).GetMethod("DropPrefix", BindingFlags.Static | BindingFlags.NonPublic));
                 // Low priority lets other mods' prefixes run first, so a drop they cancel is not
                 // queued here.
-                pre.priority = HarmonyLib.Priority.Low;
-                HarmonyLib.HarmonyMethod fin = new HarmonyLib.HarmonyMethod(typeof(LoadManager).GetMethod("DropFinalizer", BindingFlags.Static | BindingFlags.NonPublic));
+                pre.priority = Priority.Low;
+                HarmonyMethod fin = new HarmonyMethod(typeof(LoadManager).GetMethod("DropFinalizer", BindingFlags.Static | BindingFlags.NonPublic));
                 int patched = 0;
                 foreach (MethodInfo m in drop.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
@@ -336,11 +338,11 @@ namespace LoopLagLimiter
             }
             foreach (string name in new string[] { "Start", "OnEnable", "Awake" })
             {
-                MethodInfo m = HarmonyLib.AccessTools.DeclaredMethod(t, name, Type.EmptyTypes, null);
+                MethodInfo m = AccessTools.DeclaredMethod(t, name, Type.EmptyTypes, null);
                 if (m == null) continue;
                 try
                 {
-                    HarmonyLib.HarmonyMethod post = new HarmonyLib.HarmonyMethod(typeof(LoadManager).GetMethod(postfix, BindingFlags.Static | BindingFlags.NonPublic));
+                    HarmonyMethod post = new HarmonyMethod(typeof(LoadManager).GetMethod(postfix, BindingFlags.Static | BindingFlags.NonPublic));
                     h.Patch(original: m, postfix: post);
                 }
                 catch (Exception e) { Plugin.Log.LogWarning("LoadManager could not hook " + typeName + "." + name + ": " + e.Message); }
@@ -393,7 +395,7 @@ namespace LoopLagLimiter
 
         // Removes a pickup at spawn or, when sweeping, one already on the ground. Gold goes during heavy load
         // or when every player is at maximum money; physics pickups only during heavy load.
-        private static readonly System.Collections.Generic.HashSet<GameObject> killedThisFrame = new System.Collections.Generic.HashSet<GameObject>();
+        private static readonly HashSet<GameObject> killedThisFrame = new HashSet<GameObject>();
         private static int killedFrame = -1;
 
         private static bool TryRemove(GameObject root, bool sweep)
@@ -401,7 +403,7 @@ namespace LoopLagLimiter
             if (ReferenceEquals(root, null) || !root) return false;
             // The set of removed objects lives for one frame only, so it cannot keep destroyed
             // objects alive across frames.
-            if (killedFrame != UnityEngine.Time.frameCount) { killedFrame = UnityEngine.Time.frameCount; killedThisFrame.Clear(); }
+            if (killedFrame != Time.frameCount) { killedFrame = Time.frameCount; killedThisFrame.Clear(); }
             if (killedThisFrame.Contains(root)) return false; // already gone this frame; avoids double-counting the sweep
             string kind = Classify(root);
             if (kind == null) return false;
@@ -474,7 +476,7 @@ namespace LoopLagLimiter
             if (!Plugin.PreventMoneyOverflow.Value) return false;
             Type cm = TypeFinder.Find("RoR2.CharacterMaster");
             PropertyInfo pi = cm == null ? null : cm.GetProperty("readOnlyInstancesList", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-            System.Collections.IEnumerable list = pi == null ? null : pi.GetValue(null, null) as System.Collections.IEnumerable;
+            IEnumerable list = pi == null ? null : pi.GetValue(null, null) as IEnumerable;
             if (list == null) return false;
             int players = 0;
             foreach (object o in list)
@@ -517,7 +519,7 @@ namespace LoopLagLimiter
         // ---------------------------------------------------------------------------------------
         // Cap on airborne item droplets, with the overflow held and dropped once the scene settles.
         // ---------------------------------------------------------------------------------------
-        private static readonly System.Collections.Generic.Queue<Pending> queue = new System.Collections.Generic.Queue<Pending>();
+        private static readonly Queue<Pending> queue = new Queue<Pending>();
         private sealed class Pending { public MethodBase Method; public object[] Args; public float Gap; }
         private static int pendingFrame = -1;
         private static float pendingFixed = -1f;
@@ -531,7 +533,7 @@ namespace LoopLagLimiter
 
         // Counted by existence rather than by building: a component enables itself when its object comes to
         // life (and again after a respawn), and SetActive off counts it back out.
-        internal sealed class CountTracker : UnityEngine.MonoBehaviour
+        internal sealed class CountTracker : MonoBehaviour
         {
             public bool Droplet;
             private bool counted;
@@ -573,7 +575,7 @@ namespace LoopLagLimiter
                 bool held = max > 0 && HeavyLoad && Limiter.IsServer();
                 if (held)
                 {
-                    int frame = UnityEngine.Time.frameCount; float t = UnityEngine.Time.fixedTime;
+                    int frame = Time.frameCount; float t = Time.fixedTime;
                     // pendingThisTick counts drops allowed earlier in the same frame and physics
                     // step, since their droplets have not started yet and are not in
                     // ItemsOnGround.
@@ -594,7 +596,7 @@ namespace LoopLagLimiter
                     }
                     pendingThisTick++;
                 }
-                lastDropAt = UnityEngine.Time.fixedTime;
+                lastDropAt = Time.fixedTime;
                 depth++; __state = true;
             }
             catch { }
@@ -603,7 +605,7 @@ namespace LoopLagLimiter
 
         // Always balance the guard, even if the original call threw; a leaked depth would silently disable
         // the cap.
-        private static System.Exception DropFinalizer(System.Exception __exception, bool __state)
+        private static Exception DropFinalizer(Exception __exception, bool __state)
         {
             // Only calls whose prefix raised depth lower it; a queued call returns false with
             // __state false and leaves depth alone.
@@ -617,7 +619,7 @@ namespace LoopLagLimiter
             // Off the server the queue cannot be released, so it is discarded rather than held.
             if (!Limiter.IsServer()) { Plugin.Log.LogInfo(queue.Count + " queued item drop(s) discarded: the run ended."); queue.Clear(); return; }
             int max = Plugin.MaxItemsOnGround.Value;
-            float sim = UnityEngine.Time.fixedTime;
+            float sim = Time.fixedTime;
             if (sim < lastReleaseAt) lastReleaseAt = float.NegativeInfinity; // fixedTime can go back, which would otherwise block the next release
             float rate = Plugin.QueuedItemsPerSecond.Value;
             int room = 0;

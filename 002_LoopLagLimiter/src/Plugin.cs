@@ -586,7 +586,7 @@ namespace LoopLagLimiter
                     // from the same second, or from one frame (F9 in a stalled frame), from
                     // overwriting each other.
                     string file = Path.Combine(reportDir, string.Format("LoopLagLimiter_{0:yyyyMMdd_HHmmss}_f{1}_{2}.txt",
-                                                                       System.DateTime.Now, Time.frameCount, reportsWritten + 1));
+                                                                       DateTime.Now, Time.frameCount, reportsWritten + 1));
                     File.WriteAllText(file, text);
                     reportsWritten++;
                     Log.LogWarning("Report saved: " + file);

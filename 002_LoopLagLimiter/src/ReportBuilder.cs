@@ -1,16 +1,9 @@
 using System;
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -31,9 +24,8 @@ namespace LoopLagLimiter {
                 b.AppendLine(string.Format("Frame time {0:0} ms, physics ticks this frame {1}, GC collections gen0/1/2: {2}/{3}/{4}, heap {5:0} MB",
                     s.FrameMs, s.FixedSteps, s.GcDelta[0], s.GcDelta[1], s.GcDelta[2], GC.GetTotalMemory(false) / 1048576.0));
             }
-            // Both branches give the same value, so percentages are always against s.FrameMs: the
-            // window total or the single frame.
-            double frame = isWindow ? s.FrameMs : s.FrameMs;
+            // Percentages are against s.FrameMs: the window total or the single frame.
+            double frame = s.FrameMs;
 
             if (s.Deep.Count > 0) {
                 // Sums only the deep-profiled script methods; with 40 ms covered in a 100 ms frame
@@ -148,7 +140,7 @@ namespace LoopLagLimiter {
             // Every instance field that is a collection is reported as its own orb list, whatever
             // its element type.
             foreach (FieldInfo f in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)) {
-                System.Collections.ICollection c = f.GetValue(inst) as System.Collections.ICollection;
+                ICollection c = f.GetValue(inst) as ICollection;
                 if (c == null) continue;
                 sb.AppendLine("  Orbs in OrbManager." + f.Name + ": " + c.Count);
                 if (c.Count == 0) continue;
